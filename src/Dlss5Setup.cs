@@ -24,8 +24,8 @@ internal static class Dlss5Setup
         var feeder = Path.Combine(directory, "DLSS5-Feeder-1.19.0.zip");
         var local = Path.Combine(directory, "local");
         Directory.CreateDirectory(local);
-        await using (var embedded = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Dlss5Runtime.zip") ?? throw new InvalidOperationException("Esta compilación no contiene el runtime DLSS 5 personal."))
-        await using (var archive = File.Create(Path.Combine(directory, "Dlss5Runtime.zip"))) await embedded.CopyToAsync(archive, token);
+        using (var embedded = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Dlss5Runtime.zip") ?? throw new InvalidOperationException("Esta compilación no contiene el runtime DLSS 5 personal."))
+        using (var archive = File.Create(Path.Combine(directory, "Dlss5Runtime.zip"))) await embedded.CopyToAsync(archive, token);
         ZipFile.ExtractToDirectory(Path.Combine(directory, "Dlss5Runtime.zip"), local);
         await Verify(local, "nvngx_dlssnr.dll", DlssNrSha256, token);
         await Verify(local, "nvngx_dlss.dll", DlssSha256, token);
@@ -34,7 +34,7 @@ internal static class Dlss5Setup
         http.DefaultRequestHeaders.UserAgent.ParseAdd("RatchetClankInstaller/1.3.0");
         await Download(http, ScriptUrl, installer, token);
         await Download(http, FeederUrl, feeder, token);
-        await using var feederFile = File.OpenRead(feeder);
+        using var feederFile = File.OpenRead(feeder);
         if (!Convert.ToHexString(await SHA256.HashDataAsync(feederFile, token)).Equals(FeederSha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("La descarga del feeder no coincide con el SHA-256 publicado por su autor.");
         using var process = new Process();
@@ -82,8 +82,8 @@ internal static class Dlss5Setup
     {
         using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
-        await using var input = await response.Content.ReadAsStreamAsync(token);
-        await using var output = File.Create(path);
+        using var input = await response.Content.ReadAsStreamAsync(token);
+        using var output = File.Create(path);
         await input.CopyToAsync(output, token);
     }
 
@@ -91,7 +91,7 @@ internal static class Dlss5Setup
     {
         var path = Path.Combine(folder, name);
         if (!File.Exists(path)) throw new InvalidOperationException($"Falta el runtime {name}.");
-        await using var file = File.OpenRead(path);
+        using var file = File.OpenRead(path);
         if (!Convert.ToHexString(await SHA256.HashDataAsync(file, token)).Equals(expected, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException($"El runtime {name} no coincide con la instalación comprobada.");
     }

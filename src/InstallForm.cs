@@ -178,19 +178,20 @@ internal sealed class InstallForm : Form
             e.Cancel = true;
         };
         Resize += (_, _) => LayoutUi();
-        // LayoutUi is deferred with BeginInvoke so that it runs after the DPI change has finished
-        // and DeviceDpi reports the new monitor's value.
-        DpiChanged += (_, _) => BeginInvoke(new Action(LayoutUi));
         ApplyLanguage();
         LayoutUi();
     }
 
     /// <summary>
-    /// Converts a length designed at 96 DPI into pixels for the form's current DPI. For example, at
+    /// Converts a length designed at 96 DPI into pixels for the screen's DPI. For example, at
     /// 144 DPI U(26) is 26 * 1.5 = 39. Layout code must wrap every fixed size in U so the form
     /// scales on high-DPI monitors, because AutoScaleMode is None.
     /// </summary>
-    private int U(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+    private int U(int value) => (int)Math.Round(value * ScreenDpi / 96d);
+
+    // Control.DeviceDpi is missing under Mono; the screen's Graphics gives the same figure.
+    private static readonly float ScreenDpi = ReadScreenDpi();
+    private static float ReadScreenDpi() { using var screen = Graphics.FromHwnd(IntPtr.Zero); return screen.DpiX; }
 
     protected override void OnHandleCreated(EventArgs e)
     {
@@ -224,7 +225,6 @@ internal sealed class InstallForm : Form
         field.ForeColor = White;
         field.BorderStyle = BorderStyle.FixedSingle;
         field.Font = new("Segoe UI", 11f);
-        field.PlaceholderText = placeholder;
     }
 
     private static void ConfigureButton(Button button, string value, bool primary)
@@ -274,8 +274,6 @@ internal sealed class InstallForm : Form
         languageLabel.Text = T("IDIOMA", "LANGUAGE", "LANGUE", "SPRACHE", "LINGUA");
         isoLabel.Text = T("01   ISO DEL JUEGO", "01   GAME ISO", "01   ISO DU JEU", "01   SPIEL-ISO", "01   ISO DEL GIOCO");
         destinationLabel.Text = T("02   CARPETA DE DESTINO", "02   DESTINATION FOLDER", "02   DOSSIER DE DESTINATION", "02   ZIELORDNER", "02   CARTELLA DI DESTINAZIONE");
-        iso.PlaceholderText = T("Ruta a tu archivo .iso", "Path to your .iso file", "Chemin du fichier .iso", "Pfad zur .iso-Datei", "Percorso del file .iso");
-        destination.PlaceholderText = T("Carpeta nueva o vacía", "New or empty folder", "Dossier nouveau ou vide", "Neuer oder leerer Ordner", "Cartella nuova o vuota");
         browseIso.Text = T("Elegir ISO", "Choose ISO", "Choisir ISO", "ISO wählen", "Scegli ISO");
         browseDestination.Text = T("Elegir carpeta", "Choose folder", "Choisir dossier", "Ordner wählen", "Scegli cartella");
         shortcut.Text = T("Crear acceso directo en el escritorio", "Create desktop shortcut", "Créer un raccourci sur le bureau", "Desktopverknüpfung erstellen", "Crea collegamento sul desktop");
@@ -373,7 +371,6 @@ internal sealed class InstallForm : Form
         {
             Description = T("Selecciona una carpeta nueva o vacía para el juego", "Choose a new or empty game folder", "Choisis un dossier nouveau ou vide pour le jeu", "Wähle einen neuen oder leeren Spielordner", "Scegli una cartella nuova o vuota per il gioco"),
             ShowNewFolderButton = true,
-            UseDescriptionForTitle = true
         };
         // The dialog starts in the current destination only if that folder already exists. A
         // proposed folder that does not exist yet is left for the user to create.
@@ -453,9 +450,9 @@ internal sealed class InstallForm : Form
                 Color.FromArgb(75, 44, 37), Color.FromArgb(29, 43, 58), 65f);
             e.Graphics.FillRectangle(gradient, ClientRectangle);
             using var strip = new SolidBrush(Orange);
-            // The top strip is DeviceDpi/24 pixels high but at least 3. For example, at 96 DPI it
+            // The top strip is DPI/24 pixels high but at least 3. For example, at 96 DPI it
             // is 4 pixels, and at 144 DPI it is 6.
-            e.Graphics.FillRectangle(strip, 0, 0, Width, Math.Max(3, DeviceDpi / 24));
+            e.Graphics.FillRectangle(strip, 0, 0, Width, Math.Max(3, (int)e.Graphics.DpiX / 24));
             using var border = new Pen(Color.FromArgb(100, 131, 136, 143));
             // This draws a 1-pixel divider on the panel's right edge against the content area.
             e.Graphics.DrawLine(border, Width - 1, 0, Width - 1, Height);

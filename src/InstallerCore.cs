@@ -50,7 +50,7 @@ internal static class InstallerCore
             progress?.Report(new InstallProgress(L(language, "Preparando los archivos del juego…", "Preparing game files…", "Préparation des fichiers du jeu…", "Spieldateien werden vorbereitet…", "Preparazione dei file di gioco…"), 1));
             Directory.CreateDirectory(package);
             using (Stream zip = Assembly.GetExecutingAssembly().GetManifestResourceStream("GameBundle.zip") ?? throw new InvalidOperationException("El instalador no contiene los archivos del juego."))
-                ZipFile.ExtractToDirectory(zip, package);
+                using (var archive = new ZipArchive(zip)) archive.ExtractToDirectory(package);
             string[] executableFiles = Directory.GetFiles(package, GameName, SearchOption.AllDirectories);
             // Exactly one game executable must exist anywhere in the package; its folder is
             // treated as the package root.

@@ -23,10 +23,10 @@ internal static class Program
                 // to fail, and its exception ends up as exit code 1.
                 var res = InstallerCore.InstallAsync(
                     GetArg("--iso", args) ?? "", GetArg("--out", args) ?? "",
-                    createShortcut: !args.Any(a => a.Equals("--no-shortcut", StringComparison.OrdinalIgnoreCase)),
-                    dlss5: args.Any(a => a.Equals("--dlss5", StringComparison.OrdinalIgnoreCase)),
+                    desktopShortcut: !args.Any(a => a.Equals("--no-shortcut", StringComparison.OrdinalIgnoreCase)),
+                    installDlss5: args.Any(a => a.Equals("--dlss5", StringComparison.OrdinalIgnoreCase)),
                     language: GameLanguage.FromCode(GetArg("--lang", args) ?? GameLanguage.SystemDefault().Code),
-                    progress: null, ct: CancellationToken.None).GetAwaiter().GetResult();
+                    progress: null, token: CancellationToken.None).GetAwaiter().GetResult();
                 if (log is not null) File.WriteAllText(log, "OK: " + res.Game + (res.Dlss5Warning is null ? "" : "\n" + res.Dlss5Warning));
                 // The upscaling warning does not fail the install; it only turns the exit code
                 // into 2.
@@ -63,7 +63,14 @@ internal static class Program
                 // incomplete.
                 Application.DoEvents(); // deja medir el control y generar el layout
                 using var bmp = new Bitmap(f.Width, f.Height);
-                f.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                // Under Mono DrawToBitmap paints a control without its children, so each child is
+                // drawn on top at its place in the window.
+                void Draw(Control control, Point at)
+                {
+                    control.DrawToBitmap(bmp, new Rectangle(at, control.Size));
+                    foreach (Control child in control.Controls) Draw(child, at + (Size)child.Location);
+                }
+                Draw(f, Point.Empty);
                 bmp.Save(args[1]);
                 return 0;
             }

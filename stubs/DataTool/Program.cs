@@ -12,7 +12,7 @@ namespace RatchetClankInstaller.Stubs;
 internal static class DataTool
 {
     private const int SectorSize = 2048;
-    private static readonly JavaScriptSerializer Json = new() { MaxJsonLength = int.MaxValue };
+    private static readonly JavaScriptSerializer Json = new();
 
     private static int Main(string[] args)
     {

@@ -1,95 +1,90 @@
-using System.Buffers.Binary;
-using System.Globalization;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 
 namespace RatchetClankInstaller;
 
-internal sealed record GameLanguage(string Code, string Name, uint Slot)
+internal static class Program
 {
-    internal static readonly GameLanguage[] All =
-    [
-        new("en", "English", 0),
-        new("fr", "Français", 2),
-        new("de", "Deutsch", 3),
-        new("es", "Español", 4),
-        new("it", "Italiano", 5)
-    ];
-
-    internal static GameLanguage FromCode(string code) => All.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase))
-        ?? throw new ArgumentException("Idioma no válido. Usa en, fr, de, es o it.");
-
-    internal static GameLanguage SystemDefault()
+    [STAThread]
+    static int Main(string[] args)
     {
-        try
+        // Modo silencioso: sin ventana, para actualizaciones automáticas.
+        // Códigos de salida: 0 ok, 1 error, 2 ok con aviso.
+        if (args.Any(a => a.Equals("--silent", StringComparison.OrdinalIgnoreCase)))
         {
-            string settings = SettingsPath();
-            if (File.Exists(settings))
+            string? log = GetArg("--log", args);
+            try
             {
-                // The one-second timeout bounds matching on a large or odd settings file; a
-                // timeout throws and is not caught here.
-                Match match = Regex.Match(
-                    File.ReadAllText(settings),
-                    @"(?m)^\s*language\s*=\s*(\d+)\s*$",
-                    RegexOptions.None,
-                    TimeSpan.FromSeconds(1));
-                if (match.Success && uint.TryParse(match.Groups[1].Value, out uint slot))
-                {
-                    // Slots skip 1, so a saved value of 1 or any unknown slot falls through to the
-                    // system language.
-                    GameLanguage? configured = All.FirstOrDefault(x => x.Slot == slot);
-                    if (configured is not null) return configured;
-                }
+                // Missing --iso or --out becomes an empty string, so the install core decides how
+                // to fail, and its exception ends up as exit code 1.
+                var res = InstallerCore.InstallAsync(
+                    GetArg("--iso", args) ?? "", GetArg("--out", args) ?? "",
+                    desktopShortcut: !args.Any(a => a.Equals("--no-shortcut", StringComparison.OrdinalIgnoreCase)),
+                    installDlss5: args.Any(a => a.Equals("--dlss5", StringComparison.OrdinalIgnoreCase)),
+                    language: GameLanguage.FromCode(GetArg("--lang", args) ?? GameLanguage.SystemDefault().Code),
+                    progress: null, token: CancellationToken.None).GetAwaiter().GetResult();
+                if (log is not null) File.WriteAllText(log, "OK: " + res.Game + (res.Dlss5Warning is null ? "" : "\n" + res.Dlss5Warning));
+                // The upscaling warning does not fail the install; it only turns the exit code
+                // into 2.
+                return res.Dlss5Warning is null ? 0 : 2;
+            }
+            catch (Exception ex)
+            {
+                if (log is not null) File.WriteAllText(log, ex.ToString());
+                return 1;
             }
         }
-        catch (IOException) {}
-        catch (UnauthorizedAccessException) {}
-        return All.FirstOrDefault(x => x.Code == CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) ?? All[0];
-    }
-    public override string ToString() => Name;
 
-    internal void SaveStartupLanguage()
-    {
-        string path = SettingsPath();
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        string original = File.Exists(path) ? File.ReadAllText(path) : "";
-        string line = "language = " + Slot.ToString(CultureInfo.InvariantCulture);
-        // If any line assigns language, every such line is replaced with the new slot; otherwise
-        // one line is appended after trimming trailing newlines, so "a\n\n" becomes "a\r\nlanguage
-        // = 2\r\n" on Windows.
-        string updated = Regex.IsMatch(original, @"(?m)^\s*language\s*=")
-            ? Regex.Replace(original, @"(?m)^\s*language\s*=.*$", line, RegexOptions.None, TimeSpan.FromSeconds(1))
-            : original.TrimEnd('\r', '\n') + (original.Length > 0 ? Environment.NewLine : "") + line + Environment.NewLine;
-        // The random suffix keeps concurrent saves from sharing a temp file, and the temp sits
-        // beside the target so the move stays on one volume.
-        string temporary = path + ".installer-" + Guid.NewGuid().ToString("N");
-        try
+        ApplicationConfiguration.Initialize();
+        // Modos internos: generan capturas fuera de pantalla (sin robar foco).
+        if (args.Length == 2 || args.Length == 4)
         {
-            File.WriteAllText(temporary, updated, new UTF8Encoding(false));
-            // Overwriting by move means readers see either the old file or the complete new one,
-            // never a partial write.
-            File.Move(temporary, path, true);
+            if (args[0] == "--preview")
+            {
+                // La ventana existe pero a -20000,-20000 para que el control mida con su
+                // tamaño real sin aparecer en pantalla.
+                using var f = new InstallForm(true)
+                {
+                    ShowInTaskbar = false,
+                    StartPosition = FormStartPosition.Manual,
+                    Location = new Point(-20000, -20000),
+                };
+
+                // A non-numeric size throws here, with no exit code of its own.
+                if (args.Length == 4)
+                    f.ClientSize = new Size(int.Parse(args[2]), int.Parse(args[3]));
+
+                f.Show();
+                // Without pumping messages once, layout has not run and the captured image may be
+                // incomplete.
+                Application.DoEvents(); // deja medir el control y generar el layout
+                using var bmp = new Bitmap(f.Width, f.Height);
+                // Under Mono DrawToBitmap paints a control without its children, so each child is
+                // drawn on top at its place in the window.
+                void Draw(Control control, Point at)
+                {
+                    control.DrawToBitmap(bmp, new Rectangle(at, control.Size));
+                    foreach (Control child in control.Controls) Draw(child, at + (Size)child.Location);
+                }
+                Draw(f, Point.Empty);
+                bmp.Save(args[1]);
+                return 0;
+            }
         }
-        finally
-        {
-            // Only runs when the write or move failed, since a successful move leaves no temp
-            // file.
-            if (File.Exists(temporary)) File.Delete(temporary);
-        }
+
+        Application.Run(new InstallForm(false));
+        return 0;
     }
 
-    private static string SettingsPath()
+    private static string? GetArg(string flag, string[] args)
     {
-        string? configured = Environment.GetEnvironmentVariable("RC_SETTINGS_FILE");
-        // An empty, blank or "0" override uses the default path under roaming application data.
-        if (!string.IsNullOrWhiteSpace(configured) && configured != "0") return Path.GetFullPath(configured);
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ratchet_clank", "settings.toml");
+        // Only the first occurrence of a flag counts; a flag given last, with no value after it,
+        // yields null.
+        int i = Array.FindIndex(args, a => a.Equals(flag, StringComparison.OrdinalIgnoreCase));
+        return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
     }
 }
-
-internal sealed record InstallProgress(string Message, int Percent);
-internal sealed record InstallResult(string Game, string? Dlss5Warning);

@@ -101,7 +101,7 @@ internal sealed class InstallForm : Form
         language.Font = new("Segoe UI", 10f);
         // The combo box holds GameLanguage objects themselves, so SelectedLanguage can cast
         // SelectedItem back directly.
-        language.Items.AddRange(GameLanguage.All.Cast<object>().ToArray());
+        language.Items.AddRange(GameLanguage.All);
         language.SelectedItem = GameLanguage.SystemDefault();
         language.SelectedIndexChanged += (_, _) => ApplyLanguage();
         content.Controls.Add(language);
@@ -348,7 +348,7 @@ internal sealed class InstallForm : Form
         using var background = new LinearGradientBrush(ClientRectangle,
             Color.FromArgb(8, 15, 27), Color.FromArgb(19, 35, 51), 25f);
         e.Graphics.FillRectangle(background, ClientRectangle);
-        using var glow = new SolidBrush(Color.FromArgb(22, 242, 150, 64));
+        using var glow = new SolidBrush(Color.FromArgb(22, Orange));
         // The glow is a faint orange ellipse at alpha 22, 1200 by 700 units. It is centred
         // horizontally and mostly above the top edge.
         e.Graphics.FillEllipse(glow, ClientSize.Width / 2 - U(600), -U(340), U(1200), U(700));
